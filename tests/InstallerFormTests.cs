@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Windows.Forms;
 using ApexAmpInstaller;
 using Xunit;
@@ -16,7 +18,7 @@ namespace ApexAmpInstaller.Tests
     {
         private readonly string tempDir = Path.Combine(Path.GetTempPath(), "ApexAmpTests_" + Guid.NewGuid().ToString("N"));
         private readonly string configDir;
-        private readonly InstallerForm form;
+        private InstallerForm form;
 
         public InstallerFormTests()
         {
@@ -62,6 +64,82 @@ namespace ApexAmpInstaller.Tests
                 this.Field<Button>(buttonField).PerformClick();
             }
             return shown;
+        }
+
+        private static ZipArchive Payload()
+        {
+            return new ZipArchive(typeof(InstallerForm).Assembly.GetManifestResourceStream("ApexAmp_Payload.zip"));
+        }
+
+        private static byte[] Bytes(ZipArchiveEntry entry)
+        {
+            using (var stream = entry.Open())
+            using (var copy = new MemoryStream())
+            {
+                stream.CopyTo(copy);
+                return copy.ToArray();
+            }
+        }
+
+        /// <summary>
+        /// Installs into new folders under the test's own folder and checks where each payload file went.
+        /// </summary>
+        private void InstallAndCheck()
+        {
+            string vst3Dir = Path.Combine(this.tempDir, "vst3");
+            string manDir = Path.Combine(this.tempDir, "manuals");
+            string privateDir = Path.Combine(this.configDir, "ApexAmp");
+            this.Field<CheckBox>("chkAcceptEula").Checked = true;
+            this.Field<CheckBox>("chkCreateShortcut").Checked = false;
+            this.Field<TextBox>("txtVst3Path").Text = vst3Dir;
+            this.Field<TextBox>("txtManualsPath").Text = manDir;
+
+            var shown = this.ClickAndDismiss("btnInstall");
+
+            Assert.StartsWith("Installation Complete:", Assert.Single(shown));
+            Assert.True(this.form.IsDisposed);
+            Assert.Equal(100, this.Field<ProgressBar>("progressBar").Value);
+            Assert.Equal("Installation complete!", this.Field<Label>("lblStatus").Text);
+            Assert.Contains("Status: ACCEPTED & COMPLIANT", File.ReadAllText(Path.Combine(privateDir, "eula_accepted.txt")));
+            using (var payload = Payload())
+            {
+                foreach (var entry in payload.Entries.Where(e => e.Name != ""))
+                {
+                    string dest = entry.FullName.StartsWith("Manuals/") ? Path.Combine(manDir, entry.FullName.Substring("Manuals/".Length))
+                        : entry.FullName == "EULA.txt" ? Path.Combine(privateDir, "EULA.txt")
+                        : Path.Combine(vst3Dir, entry.FullName);
+                    Assert.Equal(Bytes(entry), File.ReadAllBytes(dest));
+                }
+            }
+        }
+
+        [Fact]
+        public void LicenceBoxShowsThePayloadLicence()
+        {
+            using (var payload = Payload())
+            {
+                Assert.Equal(Encoding.UTF8.GetString(Bytes(payload.GetEntry("EULA.txt"))), this.Field<RichTextBox>("txtEula").Text);
+            }
+        }
+
+        [Fact]
+        public void InstallPutsEveryPayloadFileInPlace()
+        {
+            this.InstallAndCheck();
+        }
+
+        [Fact]
+        public void InstallAgainReplacesTheFiles()
+        {
+            this.InstallAndCheck();
+            foreach (string file in Directory.GetFiles(this.tempDir, "*", SearchOption.AllDirectories))
+            {
+                File.WriteAllText(file, "changed");
+            }
+            this.form = new InstallerForm();
+            this.form.Show();
+
+            this.InstallAndCheck();
         }
 
         [Fact]
