@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
-using ApexAmpInstaller;
 using Xunit;
 
 // Two WinForms tests on two threads at once crash the test host under Mono.
